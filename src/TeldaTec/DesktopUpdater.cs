@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using Velopack;
+using Velopack.Locators;
+using Velopack.Logging;
 using Velopack.Sources;
 
 namespace TeldaTec;
@@ -247,5 +249,191 @@ public sealed class DesktopUpdateStorage
                 mutex.ReleaseMutex();
             }
         }
+    }
+}
+
+/// <summary>
+/// Self-update through Velopack from the signed feed named in the local settings. A development
+/// run, or one without a feed URL or a trusted key, does nothing.
+/// </summary>
+public static class DesktopUpdateService
+{
+    private static string StatePath => Path.Combine(LocalPaths.ConfigRoot, "desktop-update-state.json");
+
+    /// <summary>
+    /// Checks the feed once and stages a newer release for the next normal close. Failures are
+    /// logged and recorded in the update state; they never reach the window.
+    /// </summary>
+    public static async Task CheckAndDownloadAsync(
+        DesktopRuntimeSettings? settings = null,
+        IVelopackLocator? locator = null)
+    {
+        DesktopUpdateStorage? storage = null;
+        try
+        {
+            settings ??= DesktopRuntimeSettings.Load();
+            locator ??= VelopackLocator.Current;
+            var store = new DesktopVerifiedFeedStore(LocalPaths.ConfigRoot);
+            var manager = CreateManager(settings, locator, store);
+            if (manager is null)
+            {
+                return;
+            }
+
+            storage = new DesktopUpdateStorage(StatePath, locator.RootAppDir!);
+            using var worker = storage.TryAcquireWorker();
+            if (worker is null)
+            {
+                // Another updater for this install is already running.
+                return;
+            }
+
+            var update = await manager.CheckForUpdatesAsync().ConfigureAwait(false);
+            var checkedAt = DateTimeOffset.UtcNow;
+            if (update is null)
+            {
+                storage.Update(state => state with { LastCheckedUtc = checkedAt, LastError = null });
+                return;
+            }
+
+            await manager.DownloadUpdatesAsync(update, null, CancellationToken.None).ConfigureAwait(false);
+            var target = update.TargetFullRelease;
+            store.AttestStaged(target.FileName, target.Version.ToString(), Path.Combine(locator.PackagesDir!, target.FileName));
+            storage.Update(state => state with
+            {
+                LastCheckedUtc = checkedAt,
+                StagedVersion = target.Version.ToString(),
+                StagedFileName = target.FileName,
+                StagedAtUtc = DateTimeOffset.UtcNow,
+                LastError = null
+            });
+            DevLog.Info($"update {target.Version} staged");
+        }
+        catch (Exception ex)
+        {
+            DevLog.Error("desktop update check", ex);
+            try
+            {
+                storage?.Update(state => state with { LastCheckedUtc = DateTimeOffset.UtcNow, LastError = ex.Message });
+            }
+            catch (Exception stateError)
+            {
+                DevLog.Error("desktop update state", stateError);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Hands a staged release to Velopack to apply silently after exit, without a restart, only
+    /// while its package still verifies against the signed feed or its staging attestation.
+    /// </summary>
+    public static void OnNormalClose(
+        DesktopRuntimeSettings? settings = null,
+        IVelopackLocator? locator = null)
+    {
+        try
+        {
+            settings ??= DesktopRuntimeSettings.Load();
+            locator ??= VelopackLocator.Current;
+            var store = new DesktopVerifiedFeedStore(LocalPaths.ConfigRoot);
+            var manager = CreateManager(settings, locator, store);
+            if (manager?.UpdatePendingRestart is not { } pending)
+            {
+                return;
+            }
+
+            if (!store.TryVerifyPending(
+                    settings.UpdatePublicKeys,
+                    manager.AppId,
+                    pending.FileName,
+                    pending.Version.ToString(),
+                    Path.Combine(locator.PackagesDir!, pending.FileName)))
+            {
+                DevLog.Error("desktop update apply", new InvalidDataException(
+                    $"The staged update {pending.FileName} no longer verifies and is not applied."));
+                return;
+            }
+
+            manager.WaitExitThenApplyUpdates(pending, silent: true, restart: false, null);
+        }
+        catch (Exception ex)
+        {
+            DevLog.Error("desktop update apply", ex);
+        }
+    }
+
+    /// <summary>
+    /// Null when no feed URL or no trusted key is set, or when the app is not installed.
+    /// </summary>
+    private static UpdateManager? CreateManager(
+        DesktopRuntimeSettings settings,
+        IVelopackLocator locator,
+        DesktopVerifiedFeedStore store)
+    {
+        if (string.IsNullOrWhiteSpace(settings.UpdateFeedUrl) || settings.UpdatePublicKeys.Count == 0)
+        {
+            return null;
+        }
+
+        var manager = new UpdateManager(
+            new DesktopSignedUpdateSource(settings.UpdateFeedUrl, settings.UpdatePublicKeys, store),
+            null,
+            locator);
+        return manager.IsInstalled ? manager : null;
+    }
+}
+
+/// <summary>
+/// Velopack's releases feed from a base URL, accepted only with a signature from a trusted key;
+/// each package must match the verified feed before Velopack may use it.
+/// </summary>
+public sealed class DesktopSignedUpdateSource : IUpdateSource
+{
+    private static readonly HttpClient Http = new();
+    private readonly string _baseUrl;
+    private readonly IReadOnlyList<string> _trustedPublicKeys;
+    private readonly DesktopVerifiedFeedStore _store;
+    private VerifiedUpdateFeed? _verified;
+
+    public DesktopSignedUpdateSource(string baseUrl, IReadOnlyList<string> trustedPublicKeys, DesktopVerifiedFeedStore store)
+    {
+        _baseUrl = baseUrl.TrimEnd('/');
+        _trustedPublicKeys = trustedPublicKeys;
+        _store = store;
+    }
+
+    public async Task<VelopackAssetFeed> GetReleaseFeed(
+        IVelopackLogger logger,
+        string? appId,
+        string channel,
+        Guid? stagingId = null,
+        VelopackAsset? latestLocalRelease = null)
+    {
+        var feedUrl = $"{_baseUrl}/releases.{channel}.json";
+        var feedBytes = await Http.GetByteArrayAsync(feedUrl).ConfigureAwait(false);
+        var signature = await Http.GetStringAsync(feedUrl + ".sig").ConfigureAwait(false);
+        var verified = SignedUpdateFeed.Verify(feedBytes, signature, _trustedPublicKeys, appId ?? string.Empty);
+        _store.Save(verified);
+        _verified = verified;
+        return VelopackAssetFeed.FromJson(System.Text.Encoding.UTF8.GetString(feedBytes));
+    }
+
+    public async Task DownloadReleaseEntry(
+        IVelopackLogger logger,
+        VelopackAsset releaseEntry,
+        string localFile,
+        Action<int> progress,
+        CancellationToken cancelToken = default)
+    {
+        var asset = (_verified ?? throw new InvalidDataException("No verified update feed was read."))
+            .RequireAsset(releaseEntry.FileName, releaseEntry.Type.ToString(), releaseEntry.Version.ToString());
+        await using (var source = await Http.GetStreamAsync($"{_baseUrl}/{Uri.EscapeDataString(asset.FileName)}", cancelToken).ConfigureAwait(false))
+        await using (var target = File.Create(localFile))
+        {
+            await source.CopyToAsync(target, cancelToken).ConfigureAwait(false);
+        }
+
+        VerifiedUpdateFeed.VerifyFile(asset, localFile);
+        progress(100);
     }
 }
