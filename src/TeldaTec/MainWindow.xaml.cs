@@ -323,7 +323,7 @@ public sealed partial class MainWindow : Window
         var responseAssigned = false;
         try
         {
-            var dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+            var dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
             var resolution = resourceCatalog.Resolve(
                 args.Request.Uri,
                 args.Request.Method,
