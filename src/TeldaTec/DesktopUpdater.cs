@@ -88,10 +88,9 @@ public sealed class DesktopVerifiedFeedStore
             }
             catch (InvalidDataException)
             {
-                // A hash mismatch against the signed feed falls back to the local attestation
-                // recorded when the package was staged; only the same file name and version
-                // qualify.
-                return MatchesAttestation(fileName, version, packagePath);
+                // A package that no longer matches the signed feed is refused; the local
+                // attestation is unsigned and cannot stand in for the feed.
+                return false;
             }
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException)
@@ -325,7 +324,7 @@ public static class DesktopUpdateService
 
     /// <summary>
     /// Hands a staged release to Velopack to apply silently after exit, without a restart, only
-    /// while its package still verifies against the signed feed or its staging attestation.
+    /// while its package still verifies against the signed feed.
     /// </summary>
     public static void OnNormalClose(
         DesktopRuntimeSettings? settings = null,

@@ -76,6 +76,7 @@ public class DesktopUpdateServiceTests : IAsyncLifetime
 
         File.Delete(applied);
         File.WriteAllBytes(_root.Combine("a", "packages", PackageName), Encoding.UTF8.GetBytes("tampered after staging"));
+        new DesktopVerifiedFeedStore(LocalPaths.ConfigRoot).AttestStaged(PackageName, "1.2.0", _root.Combine("a", "packages", PackageName));
         DesktopUpdateService.OnNormalClose(_settings, Locator("a", pending));
         await Task.Delay(500);
         Assert.False(File.Exists(applied));
