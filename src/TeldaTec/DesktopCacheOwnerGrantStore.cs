@@ -79,15 +79,16 @@ public sealed class DesktopCacheOwnerGrantStore
         lock (_gate)
         {
             // The epoch advances before the delete, so even a failed delete still blocks older
-            // refreshes from writing.
+            // refreshes from writing. A delete that fails (the file held by another reader or
+            // writer) throws, since TryRead would still return the grant.
             _revocationEpoch++;
             try
             {
                 File.Delete(_path);
             }
-            catch (IOException)
+            catch (DirectoryNotFoundException)
             {
-                // The file may be held momentarily by another reader or writer.
+                // No folder, so no grant file to remove.
             }
         }
     }

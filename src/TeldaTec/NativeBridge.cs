@@ -149,15 +149,24 @@ public static class NativeBridge
             grants.WriteUnlessRevokedSince(renewed, epoch);
         }
 
-        if (decision.RevokeGrant)
+        // A refused owner gets no scope at all, so nothing cached stays readable.
+        DesktopCacheAccessUpdate update;
+        try
         {
-            grants.Revoke();
+            update = decision.Allow
+                ? cache.SetCachedLessonAccess(request.ScopeKey, request.OwnerUserId, request.AllowedLessonIds ?? [])
+                : cache.SetCachedLessonAccess(null, null, []);
+        }
+        finally
+        {
+            // Revoked after the scope is cleared, and even if clearing it failed; a grant file
+            // that cannot be deleted fails the command instead of passing for revoked.
+            if (decision.RevokeGrant)
+            {
+                grants.Revoke();
+            }
         }
 
-        // A refused owner gets no scope at all, so nothing cached stays readable.
-        var update = decision.Allow
-            ? cache.SetCachedLessonAccess(request.ScopeKey, request.OwnerUserId, request.AllowedLessonIds ?? [])
-            : cache.SetCachedLessonAccess(null, null, []);
         return new { changed = update.Changed, allowedLessonCount = update.AllowedLessonCount, allowed = decision.Allow, reason = decision.Reason };
     }
 
