@@ -160,6 +160,9 @@ public sealed class LessonCacheService
         _materializedFilesNeedClear = true;
         _materializationGeneration++;
         _prepared.Clear();
+        // In-flight preparations of the old generation can no longer publish; later requests
+        // start their own.
+        _preparing.Clear();
         ClearMaterializedFiles();
         _materializedFilesNeedClear = false;
     }
@@ -922,11 +925,15 @@ public sealed class LessonCacheService
         {
             // This always runs. After a successful move only the empty temp folder remains; after
             // a failure it removes any partial plaintext. Clearing _preparing lets the next
-            // request retry.
+            // request retry; after a full revoke the entry under this key belongs to a newer
+            // preparation and stays.
             SafeDeleteDir(tempDir);
             lock (_cacheAccessGate)
             {
-                _preparing.Remove(preparationKey);
+                if (generation == _materializationGeneration)
+                {
+                    _preparing.Remove(preparationKey);
+                }
             }
         }
     }
