@@ -99,30 +99,6 @@ public sealed class DesktopVerifiedFeedStore
         }
     }
 
-    private bool MatchesAttestation(string fileName, string version, string packagePath)
-    {
-        if (!File.Exists(_attestationPath))
-        {
-            return false;
-        }
-
-        var bytes = File.ReadAllBytes(_attestationPath);
-        var attestation = System.Text.Json.JsonSerializer.Deserialize<StagedAttestation>(bytes);
-        if (attestation is null ||
-            !attestation.FileName.Equals(fileName, StringComparison.OrdinalIgnoreCase) ||
-            !attestation.Version.Equals(version, StringComparison.OrdinalIgnoreCase))
-        {
-            return false;
-        }
-
-        // Rebuilds an asset from the recorded hash and size so the same VerifyFile check applies;
-        // it throws InvalidDataException on a mismatch, which the caller turns into false.
-        VerifiedUpdateFeed.VerifyFile(
-            new SignedFeedAsset(string.Empty, version, "Full", fileName, attestation.Sha256, attestation.Size),
-            packagePath);
-        return true;
-    }
-
     private static void WriteAtomically(string path, byte[] bytes)
     {
         // The process id in the temporary name keeps two processes from writing the same temporary
