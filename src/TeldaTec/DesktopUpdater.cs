@@ -80,20 +80,13 @@ public sealed class DesktopVerifiedFeedStore
 
         try
         {
+            // A package that no longer matches the signed feed is refused: VerifyFile throws
+            // InvalidDataException, and the local attestation cannot stand in for the feed.
             var asset = feed.RequireAsset(fileName, "Full", version);
-            try
-            {
-                VerifiedUpdateFeed.VerifyFile(asset, packagePath);
-                return true;
-            }
-            catch (InvalidDataException)
-            {
-                // A package that no longer matches the signed feed is refused; the local
-                // attestation is unsigned and cannot stand in for the feed.
-                return false;
-            }
+            VerifiedUpdateFeed.VerifyFile(asset, packagePath);
+            return true;
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             return false;
         }
