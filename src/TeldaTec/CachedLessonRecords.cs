@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using Microsoft.Data.Sqlite;
-
 namespace TeldaTec;
 
 /// <summary>
