@@ -59,7 +59,7 @@ public static class LocalPaths
         }
         try
         {
-            var runtimePath = Path.Combine(AppContext.BaseDirectory, "dalsavik.runtime.json");
+            var runtimePath = Path.Combine(AppContext.BaseDirectory, DesktopRuntimeSettings.FileName);
             if (!File.Exists(runtimePath)) return root;
             using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(runtimePath));
             var env = doc.RootElement.TryGetProperty("monitoringEnvironment", out var value)

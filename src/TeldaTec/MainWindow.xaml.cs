@@ -134,8 +134,8 @@ public sealed partial class MainWindow : Window
 
     private void UpdateAdaptiveTitleBar(int width)
     {
-        ProfileName.Visibility = width < 920 ? Visibility.Collapsed : Visibility.Visible;
-        SearchBox.Width = width < 1100 ? 220 : 340;
+        ProfileName.Visibility = width < DesktopWindowLayoutPolicy.NarrowTitleBarWidth ? Visibility.Collapsed : Visibility.Visible;
+        SearchBox.Width = width < DesktopWindowLayoutPolicy.CompactTitleBarWidth ? 220 : 340;
         QueueTitleBarPassthroughUpdate();
     }
 
@@ -233,13 +233,13 @@ public sealed partial class MainWindow : Window
 
         var appUrl = await ResolveAppUrlAsync(core);
         var bridgeOriginPolicy = DesktopBridgeOriginPolicy.FromAppUrl(appUrl);
-        if (string.Equals(bridgeOriginPolicy.TrustedHost, "dalsavik-cache.local", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(bridgeOriginPolicy.TrustedHost, LocalPaths.CacheVirtualHost, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("The lesson-cache origin cannot host the Desktop bridge.");
         _bridgeOriginPolicy = bridgeOriginPolicy;
         await core.AddScriptToExecuteOnDocumentCreatedAsync(NativeBridge.CreateShimScript(bridgeOriginPolicy.TrustedOrigin));
         core.WebMessageReceived += OnWebMessageReceived;
         core.DownloadStarting += OnDownloadStarting;
-        core.SetVirtualHostNameToFolderMapping("dalsavik-cache.local", LocalPaths.CacheTmpRoot, CoreWebView2HostResourceAccessKind.Allow);
+        core.SetVirtualHostNameToFolderMapping(LocalPaths.CacheVirtualHost, LocalPaths.CacheTmpRoot, CoreWebView2HostResourceAccessKind.Allow);
         core.NavigationStarting += (_, args) =>
         {
             if (!bridgeOriginPolicy.IsTrustedAppDocument(args.Uri)) args.Cancel = true;
