@@ -650,11 +650,8 @@ public sealed class LessonCacheService
             // The row is read for the active owner only, so a file id cached under another account
             // is reported as not found.
             var row = ReadCachedFileRow(fileId);
-            DesktopCacheEntitlementLease lease;
-            string preparationKey;
-
-            lease = _entitlements.DemandAllowed(row.LessonId);
-            preparationKey = $"{lease.OwnerUserId}\n{fileId}\n{row.Sha256}";
+            var lease = _entitlements.DemandAllowed(row.LessonId);
+            var preparationKey = $"{lease.OwnerUserId}\n{fileId}\n{row.Sha256}";
 
             if (_prepared.TryGetValue(
                 preparationKey,
